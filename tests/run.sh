@@ -8,7 +8,7 @@ trap 'rm -rf "$T"' EXIT
 ok() { if eval "$2"; then pass=$((pass+1)); else fail=$((fail+1)); echo "FAIL: $1"; fi; }
 run() { mono "$exe" "$@" >/dev/null 2>&1; echo $?; }
 # mk ROOT APP: two package folders, a plain folder, a sibling with a 17-digit hash, and both JSON files
-mk() { local d=$1/$2 p="$1/$2/native/Torlerel/Atom Extension"
+mk() { local d=$1/$2; local p="$d/native/Torlerel/Atom Extension"
   mkdir -p "$d/$2-one-$h/x" "$d/$2-two-$h" "$d/other" "$d/$2-one-${h}2" "$p"
   printf '{"packages":{"a":{"contentPath":"%s"},"b":{"contentPath":"%s"},"c":{"contentPath":"other"}},"v":1}' \
     "$2-one-$h" "$(echo "$2-two-$h" | tr a-z A-Z)" >"$d/packages.json"
