@@ -28,9 +28,9 @@ internal class Cleanup
       // Only entries whose path lies inside a removed folder are dropped; the separator suffix
       // keeps a sibling like "...-0123456789abcdef2" from matching.
       Dictionary<string,object> hv=null; if(File.Exists(host)){ hv=Read(host); if(hv.ContainsKey("packages")) { List<object> pkgs=new List<object>(); foreach(object it in (object[])hv["packages"]) { Dictionary<string,object> o=it as Dictionary<string,object>; bool remove=false; if(o!=null && o.ContainsKey("path")) { string p=Path.GetFullPath(Convert.ToString(o["path"])); foreach(string d in removed) if(p.StartsWith(d+Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase)) {remove=true;break;} } if(!remove) pkgs.Add(it); } hv["packages"]=pkgs; } }
-      // Folders are deleted only after both files were read and filtered, so a bad or oversized
-      // file throws before anything is removed.
-      foreach(string d in removed) Directory.Delete(d,true);
+      // Folders are deleted only after both files were read, filtered and written, so a bad or
+      // oversized file, or a failed write, throws before anything is removed.
       if(rv!=null) Write(reg,rv); if(hv!=null) Write(host,hv);
+      foreach(string d in removed) Directory.Delete(d,true);
     } return 0; } catch { return 1; } }
 }

@@ -3,10 +3,10 @@
 set -u
 cd "$(dirname "$0")/.."
 dotnet build -c Release >/dev/null || { echo "build failed"; exit 1; }
-exe=$PWD/bin/Release/net48/Cleanup.exe T=$(mktemp -d) h=0123456789abcdef pass=0 fail=0
-trap 'rm -rf "$T"' EXIT
+T=$(mktemp -d) h=0123456789abcdef pass=0 fail=0 as=; exe=$T/Cleanup.exe
+trap 'chmod -R u+w "$T"; rm -rf "$T"' EXIT; chmod 755 "$T"; cp bin/Release/net48/Cleanup.exe "$exe"
 ok() { if eval "$2"; then pass=$((pass+1)); else fail=$((fail+1)); echo "FAIL: $1"; fi; }
-run() { mono "$exe" "$@" >/dev/null 2>&1; echo $?; }
+run() { $as mono "$exe" "$@" >/dev/null 2>&1; echo $?; }
 # mk ROOT APP: two package folders, a plain folder, a sibling with a 17-digit hash, and both JSON files
 mk() { local d=$1/$2; local p="$d/native/Torlerel/Atom Extension"
   mkdir -p "$d/$2-one-$h/x" "$d/$2-two-$h" "$d/other" "$d/$2-one-${h}2" "$p"
@@ -30,5 +30,10 @@ for c in link big; do R=$T/$c d=$T/$c/after-effects; mk "$R" after-effects
   cp -r "$R" "$T/$c.before"
   ok "$c: exit 1, nothing changed" '[ "$(run "$R")" = 1 ] && diff -r "$T/$c.before" "$R" >/dev/null'
 done
+# A preferences folder it can't write to stops the run before a package folder is deleted;
+# root ignores the folder's mode, so then the run is made as nobody.
+R=$T/ro d=$T/ro/after-effects; mk "$R" after-effects; chmod 555 "$d/native/Torlerel/Atom Extension"
+[ "$(id -u)" = 0 ] && chown -R nobody "$R" && as="setpriv --reuid=nobody --regid=nogroup --clear-groups"
+ok "ro: exit 1, package folders kept" '[ "$(run "$R")" = 1 ] && [ -d "$d/after-effects-one-$h" ]'
 echo "$pass passed, $fail failed"
 [ $fail = 0 ]
