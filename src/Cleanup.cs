@@ -8,7 +8,7 @@ internal class Cleanup
 {
   static JavaScriptSerializer json = new JavaScriptSerializer { MaxJsonLength=8388608, RecursionLimit=100 };
   static void Safe(string p) { if ((Directory.Exists(p)||File.Exists(p)) && (File.GetAttributes(p)&FileAttributes.ReparsePoint)!=0) throw new Exception("Unsafe link"); }
-  static Dictionary<string,object> Read(string p) { Safe(p); if (new FileInfo(p).Length>8388608) throw new Exception("Oversized JSON"); return (Dictionary<string,object>)json.DeserializeObject(File.ReadAllText(p,Encoding.UTF8)); }
+  static Dictionary<string,object> Read(string p) { Safe(p); if (new FileInfo(p).Length>json.MaxJsonLength) throw new Exception("Oversized JSON"); return (Dictionary<string,object>)json.DeserializeObject(File.ReadAllText(p,Encoding.UTF8)); }
   /// <summary>
   /// Temp file sits beside the target so File.Replace swaps within one folder; the target already
   /// exists because it was read.
